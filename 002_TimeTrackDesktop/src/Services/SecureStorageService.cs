@@ -6,6 +6,20 @@ using Microsoft.Extensions.Logging;
 
 namespace TimeTrack.Desktop.Services;
 
+public record StoredSession(
+    string Token,
+    DateTime ExpiresAtUtc,
+    Guid UserId,
+    string Email,
+    string FullName,
+    string Role,
+    Guid OrganizationId,
+    bool AllowIdleTimeTracking)
+{
+    [JsonIgnore]
+    public bool IsExpired => DateTime.UtcNow > ExpiresAtUtc;
+}
+
 /// <summary>
 /// DPAPI-based secure storage for sensitive data
 /// </summary>

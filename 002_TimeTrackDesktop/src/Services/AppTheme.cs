@@ -1,0 +1,7 @@
+namespace TimeTrack.Desktop.Services;
+
+public enum AppTheme
+{
+    Light,
+    Dark
+}
