@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Builder;
 using TimeTrack.Core.Dtos;
 using TimeTrack.Core.Interfaces;
 using Xunit;
@@ -149,14 +150,26 @@ public class TrackingTests
         Assert.Empty(h.State.StartedTasks);
     }
 
-    [Fact]
-    public async Task AnIntervalWaitsWhileTheServerIsAwayAndGoesFirstWhenItIsBack()
+    [Theory]
+    [InlineData(null)]
+    [InlineData(429)]
+    public async Task AnIntervalWaitsWhileTheServerIsAwayOrBusyAndGoesFirstWhenItIsBack(int? busyStatus)
     {
         await using Harness h = await Harness.StartAsync();
         await h.StartTrackingAsync("Design");
         h.Time.Advance(TimeSpan.FromMinutes(1));
         await h.StopServerAsync();
-        await h.ViewModel.StopTracking();
+        // With a status, a server on the same port answers every call with it.
+        await using (WebApplication busy = WebApplication.Create(["--urls", h.Settings.ApiBaseUrl.TrimEnd('/')]))
+        {
+            busy.Run(context => { context.Response.StatusCode = busyStatus ?? 0; return Task.CompletedTask; });
+            if (busyStatus is not null)
+            {
+                await busy.StartAsync();
+            }
+
+            await h.ViewModel.StopTracking();
+        }
 
         await h.RestartServerAsync();
         Assert.Empty(h.State.Intervals);

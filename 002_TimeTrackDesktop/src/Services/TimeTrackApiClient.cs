@@ -317,12 +317,13 @@ public class TimeTrackApiClient : IDisposable
                 string detail = await SafeReadAsync(response, cancellationToken);
                 _logger?.LogWarning("Interval {IntervalId} rejected with {Status}: {Detail}",
                     interval.Id, response.StatusCode, detail);
-                // Only 400–499 counts as a definite rejection, for example 400 or 422. A 500 or
-                // 503 stays RetryLater. 401 and 403 never get here because SendAsync turns them
-                // into null.
+                // Only 400–499 counts as a definite rejection, for example 400 or 422. A 408, 429,
+                // 500 or 503 stays RetryLater. 401 and 403 never get here because SendAsync turns
+                // them into null.
                 int status = (int)response.StatusCode;
                 return new IntervalSyncAttempt(
-                    status >= 400 && status < 500 ? IntervalSyncOutcome.Rejected : IntervalSyncOutcome.RetryLater,
+                    status >= 400 && status < 500 && status is not 408 and not 429
+                        ? IntervalSyncOutcome.Rejected : IntervalSyncOutcome.RetryLater,
                     null);
             }
 
