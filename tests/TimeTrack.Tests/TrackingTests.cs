@@ -160,15 +160,18 @@ public class TrackingTests
         h.Time.Advance(TimeSpan.FromMinutes(1));
         await h.StopServerAsync();
         // With a status, a server on the same port answers every call with it.
-        await using (WebApplication busy = WebApplication.Create(["--urls", h.Settings.ApiBaseUrl.TrimEnd('/')]))
+        WebApplication? busy = null;
+        if (busyStatus is int status)
         {
-            busy.Run(context => { context.Response.StatusCode = busyStatus ?? 0; return Task.CompletedTask; });
-            if (busyStatus is not null)
-            {
-                await busy.StartAsync();
-            }
+            busy = WebApplication.Create(["--urls", h.Settings.ApiBaseUrl.TrimEnd('/')]);
+            busy.Run(context => { context.Response.StatusCode = status; return Task.CompletedTask; });
+            await busy.StartAsync();
+        }
 
-            await h.ViewModel.StopTracking();
+        await h.ViewModel.StopTracking();
+        if (busy is not null)
+        {
+            await busy.DisposeAsync();
         }
 
         await h.RestartServerAsync();
